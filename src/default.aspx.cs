@@ -675,7 +675,7 @@ namespace LifeTracks_WebRole
                 item.PageLink = textBoxPageLink.Text;
 
                 if (Profile.Items == null) Profile.Items = new List<Item>();
-                if (Target == -1 || Profile.Items.Count == 0) Profile.Items.Add(item);
+                if (Request.QueryString["act"] != "edit" || Target == -1 || Profile.Items.Count == 0) Profile.Items.Add(item);
                 else Profile.Items[Target] = item;
                 accountStorage.StoreProfile(Profile);
 

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" MasterPageFile="~/LifeTracks.Master" Inherits="LifeTracks_WebRole.ItemRemovePage" %>
