@@ -30,7 +30,7 @@ namespace LifeTracks_WebRole
             base.OnInit(e);
             PageAction = Request.QueryString["act"];
             String s = Request.QueryString["ticks"];
-            if (!String.IsNullOrEmpty(s)) Ticks = Convert.ToInt64(s);
+            if (!String.IsNullOrEmpty(s)) Int64.TryParse(s, out Ticks);
             if (Ticks == 0) Ticks = DateTime.Today.Ticks;
 
             GetLoginCookie();

@@ -145,6 +145,8 @@ namespace LifeTracks_WebRole
             if (master.accountStorage == null) master.accountStorage = new AccountStorage(master.UserId);
             if (master.Profile == null) master.Profile = new Profile();
             if (master.Profile.FriendList == null) master.Profile.FriendList = new List<Member>();
+            if (master.Profile.FamilyList == null) master.Profile.FamilyList = new List<Member>();
+            if (master.Profile.GroupList == null) master.Profile.GroupList = new List<Member>();
 
             // Maps the label text set in Page_Load to 0 for friends, 1 for family and 2 for
             // groups. An unknown label stays at 0.
@@ -243,7 +245,7 @@ namespace LifeTracks_WebRole
 
         /// <summary>
         /// Removes the first entry in the chosen list that matches the selection by LiveUserId or
-        /// by Email. Then saves and drops the same index from the list box.
+        /// by a non-empty Email. Then saves and drops the same index from the list box.
         /// </summary>
         public void ButtonRemoveFriend_Click(object sender, EventArgs e)
         {
@@ -279,7 +281,7 @@ namespace LifeTracks_WebRole
                         for (int i = 0; i < master.Profile.FriendList.Count; i++)
                         {
                             if (master.Profile.FriendList[i].LiveUserId == member.LiveUserId || 
-                                master.Profile.FriendList[i].Email == member.Email)
+                                master.Profile.FriendList[i].Email == member.Email && !String.IsNullOrEmpty(member.Email))
                             {
                                 master.Profile.FriendList.RemoveAt(i);
                                 master.accountStorage.StoreProfile(master.Profile);
@@ -294,7 +296,7 @@ namespace LifeTracks_WebRole
                         for (int i = 0; i < master.Profile.FamilyList.Count; i++)
                         {
                             if (master.Profile.FamilyList[i].LiveUserId == member.LiveUserId ||
-                                master.Profile.FamilyList[i].Email == member.Email)
+                                master.Profile.FamilyList[i].Email == member.Email && !String.IsNullOrEmpty(member.Email))
                             {
                                 master.Profile.FamilyList.RemoveAt(i);
                                 master.accountStorage.StoreProfile(master.Profile);
@@ -307,7 +309,7 @@ namespace LifeTracks_WebRole
                         for (int i = 0; i < master.Profile.GroupList.Count; i++)
                         {
                             if (master.Profile.GroupList[i].LiveUserId == member.LiveUserId ||
-                                master.Profile.GroupList[i].Email == member.Email)
+                                master.Profile.GroupList[i].Email == member.Email && !String.IsNullOrEmpty(member.Email))
                             {
                                 master.Profile.GroupList.RemoveAt(i);
                                 master.accountStorage.StoreProfile(master.Profile);

@@ -150,7 +150,7 @@ namespace LifeTracks_WebRole
             // We'll need a timestamp to find out what item goes on the timeline
             Ticks = 0;
             String s = Request.QueryString["ticks"];
-            if (!String.IsNullOrEmpty(s)) Ticks = Convert.ToInt64(s);
+            if (!String.IsNullOrEmpty(s)) Int64.TryParse(s, out Ticks);
             if (Ticks == 0) Ticks = DateTime.Today.Ticks;
             Target = -1;
 
@@ -218,6 +218,7 @@ namespace LifeTracks_WebRole
                             // View other user
                             AccountStorage aStorage = new AccountStorage(ViewUserId);
                             ViewProfile = aStorage.RetrieveProfile();
+                            if (ViewProfile == null) ViewProfile = new Profile();
                         }
 
                         // OK, we have a valid profile to view
@@ -550,12 +551,13 @@ namespace LifeTracks_WebRole
 
         private Item GetLeftItem()
         {
-            if (Target == -1 ||
-                ViewProfile == null ||
+            if (ViewProfile == null ||
                 ViewProfile.Items == null ||
                 ViewProfile.Items.Count == 0) return null;
             else
             {
+                // Target -1 here means every item is before Ticks, so the last one is the previous
+                if (Target == -1) return ViewProfile.Items[ViewProfile.Items.Count - 1];
                 if (Target > 0) return ViewProfile.Items[Target - 1];
                 else return null;
             }

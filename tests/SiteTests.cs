@@ -142,6 +142,10 @@ public class SiteTests : IClassFixture<Site>
         html = browser.Get("default.aspx?ticks=" + today.AddDays(1).Ticks);
         Assert.Contains("Item of " + today.AddDays(5).ToString("MMMM d"), html);
         Assert.DoesNotContain("YESTERDAY", html);
+
+        html = browser.Get("default.aspx?ticks=" + today.AddDays(6).Ticks);
+        Assert.Contains("Item of " + today.AddDays(5).ToString("MMMM d"), html);
+        Assert.DoesNotContain("No previous items", html);
     }
 
     [Fact]
@@ -243,6 +247,16 @@ public class SiteTests : IClassFixture<Site>
         browser.Post(Content + "buttonRemoveFriend", Content + "listBoxFriends", browser.Options(Content + "listBoxFriends").Single());
         Assert.Empty(Stored(mia).FamilyList);
         Assert.Empty(browser.Options(Content + "listBoxFriends"));
+
+        string newcomer = Site.NewUserId("newcomer");
+        browser = new Browser(site, newcomer);
+        foreach (string list in new[] { "familylist", "grouplist" })
+        {
+            browser.Get("ListPage.aspx?act=" + list);
+            browser.Post(Content + "buttonAddFriend", Content + "listBoxMembers", nedXml);
+        }
+        Assert.Equal(ned, Stored(newcomer).FamilyList.Single().LiveUserId);
+        Assert.Equal(ned, Stored(newcomer).GroupList.Single().LiveUserId);
     }
 
     [Fact]
