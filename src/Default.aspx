@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="LifeTracks_WebRole.Test" %>
+<%@ Page Language="C#" Inherits="LifeTracks_WebRole._Default" %>
 <!DOCTYPE html>
 <html>
 <head id="Head1" runat="server">

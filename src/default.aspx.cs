@@ -11,7 +11,7 @@ using System.Drawing;
 
 namespace LifeTracks_WebRole
 {
-    public class Test : System.Web.UI.Page
+    public class _Default : System.Web.UI.Page
     {
         private const string LoginCookie = "webauthtoken";
 
