@@ -41,8 +41,8 @@
             Audio link <asp:TextBox ID="textBoxAudioLink" runat="server" /><br />
             Video link <asp:TextBox ID="textBoxVideoLink" runat="server" /><br />
             Page link <asp:TextBox ID="textBoxPageLink" runat="server" /><br />
-            <asp:Button ID="button1" runat="server" Text="Save" OnClick="ButtonSaveContent_Click" />
-            <asp:Button ID="button2" runat="server" Text="Cancel" OnClick="ButtonCancelContent_Click" />
+            <asp:Button ID="buttonSaveContent" runat="server" Text="Save" OnClick="ButtonSaveContent_Click" />
+            <asp:Button ID="buttonCancelContent" runat="server" Text="Cancel" OnClick="ButtonCancelContent_Click" />
         </asp:Panel>
         <asp:Panel ID="panelMemberList" runat="server" Visible="false">
             <asp:Label ID="labelMemberList" runat="server" />

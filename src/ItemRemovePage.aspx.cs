@@ -24,8 +24,8 @@ namespace LifeTracks_WebRole
         protected TextBox textBoxVideoLink;
         protected TextBox textBoxPageLink;
 
-        protected Button button1;
-        protected Button button2;
+        protected Button buttonSaveContent;
+        protected Button buttonCancelContent;
 
         /// <summary>
         /// Called when the ASP.NET page loads

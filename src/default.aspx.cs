@@ -130,8 +130,8 @@ namespace LifeTracks_WebRole
         protected TextBox textBoxAudioLink;
         protected TextBox textBoxVideoLink;
         protected TextBox textBoxPageLink;
-        protected Button button1;
-        protected Button button2;
+        protected Button buttonSaveContent;
+        protected Button buttonCancelContent;
         protected Panel panelMemberList;
         protected Label labelMemberList;
 

@@ -98,7 +98,7 @@ public class SiteTests : IClassFixture<Site>
         string userId = Site.NewUserId("carol");
         Browser browser = SignUp(userId, "Carol", "Cook");
         browser.Get("Default.aspx?act=content");
-        browser.Post("button1", "textBoxContentTitle", "Lunch", "textBoxImageLink", "http://example.org/lunch.jpg");
+        browser.Post("buttonSaveContent", "textBoxContentTitle", "Lunch", "textBoxImageLink", "http://example.org/lunch.jpg");
         Item item = Stored(userId).Items.Single();
         Assert.Equal(DateTime.Today.Ticks, item.Ticks);
         Assert.Equal("http://example.org/lunch.jpg", item.ImageLink);
@@ -112,14 +112,14 @@ public class SiteTests : IClassFixture<Site>
         Browser browser = SignUp(userId, "Dave", "Dunn");
         DateTime nextWeek = DateTime.Today.AddDays(7);
         browser.Get("Default.aspx?act=content");
-        browser.Post("button1", "DatePickerContent$txtDate", nextWeek.ToShortDateString(), "textBoxContentTitle", "Trip");
+        browser.Post("buttonSaveContent", "DatePickerContent$txtDate", nextWeek.ToShortDateString(), "textBoxContentTitle", "Trip");
         browser.Get("Default.aspx?act=content");
-        browser.Post("button1", "DatePickerContent$txtDate", DateTime.Today.ToShortDateString(), "textBoxContentTitle", "Today");
+        browser.Post("buttonSaveContent", "DatePickerContent$txtDate", DateTime.Today.ToShortDateString(), "textBoxContentTitle", "Today");
         Assert.Equal(new[] { "Today", "Trip" }, Stored(userId).Items.Select(item => item.Title));
 
         browser.Get("Default.aspx?act=edit&ticks=" + nextWeek.Ticks);
         Assert.Contains("value=\"Trip\"", browser.Html);
-        browser.Post("button1", "textBoxContentTitle", "Longer trip");
+        browser.Post("buttonSaveContent", "textBoxContentTitle", "Longer trip");
         Assert.Equal(new[] { "Today", "Longer trip" }, Stored(userId).Items.Select(item => item.Title));
         Assert.Equal(nextWeek.Ticks, Stored(userId).Items[1].Ticks);
     }
