@@ -150,17 +150,17 @@ namespace LifeTracks_WebRole
 
             // Maps the label text set in Page_Load to 0 for friends, 1 for family and 2 for
             // groups. An unknown label stays at 0.
-            int selectedItem = 0;
+            int selectedList = 0;
             switch (labelList.Text)
             {
                 case "Friend List":
-                    selectedItem = 0;
+                    selectedList = 0;
                     break;
                 case "Family List":
-                    selectedItem = 1;
+                    selectedList = 1;
                     break;
                 case "Group List":
-                    selectedItem = 2;
+                    selectedList = 2;
                     break;
                 default:
                     break;
@@ -172,7 +172,7 @@ namespace LifeTracks_WebRole
                 // XML. Null means not registered or the current user.
                 Member member = FindRegisteredMember(new Member(listBoxMembers.SelectedValue).LiveUserId);
                 if (member == null) return;
-                switch(selectedItem)
+                switch(selectedList)
                 {
                     case 0:
                         master.Profile.FriendList.Add(member);
@@ -256,17 +256,17 @@ namespace LifeTracks_WebRole
             if (master.Profile == null) master.Profile = new Profile();
             if (master.Profile.FriendList == null) master.Profile.FriendList = new List<Member>();
 
-            int selectedItem = 0;
+            int selectedList = 0;
             switch (labelList.Text)
             {
                 case "Friend List":
-                    selectedItem = 0;
+                    selectedList = 0;
                     break;
                 case "Family List":
-                    selectedItem = 1;
+                    selectedList = 1;
                     break;
                 case "Group List":
-                    selectedItem = 2;
+                    selectedList = 2;
                     break;
                 default:
                     break;
@@ -275,7 +275,7 @@ namespace LifeTracks_WebRole
             try
             {
                 Member member = new Member(listBoxFriends.SelectedValue);
-                switch(selectedItem)
+                switch(selectedList)
                 {
                     case 0:
                         for (int i = 0; i < master.Profile.FriendList.Count; i++)
