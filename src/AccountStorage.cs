@@ -90,8 +90,7 @@ namespace LifeTracks_WebRole
                 }
             }
             hMemberList.Add(hMembers);
-            XElement hMemberListDoc = new XElement(hMemberList);
-            StoreGlobalData(hMemberListDoc.ToString());
+            StoreGlobalData(hMemberList.ToString());
         }
 
         public MemberList RetrieveMemberList()
@@ -216,8 +215,7 @@ namespace LifeTracks_WebRole
                 new XElement("FirstName", profile.FirstName), new XElement("LastName", profile.LastName),
                 new XElement("TagLine", profile.TagLine), new XElement("Gender", profile.Gender),
                 new XElement("Birthday", profile.Birthday), new XElement("Email", profile.Email), hItems, hFriendList, hFamilyList, hGroupList);
-            XElement hProfileDoc = new XElement(hProfile);
-            StoreAccountData(hProfileDoc.ToString());
+            StoreAccountData(hProfile.ToString());
         }
 
 
@@ -655,7 +653,7 @@ namespace LifeTracks_WebRole
                     if (blobProperties != null) // it's a blob
                         Console.WriteLine("{0}", blobProperties.Uri);
                     else
-                        Console.WriteLine("Common prefix: {0}", (string)o);
+                        Console.WriteLine("Common prefix: {0}", o);
                 }
 
                 Console.WriteLine("Deleting blob 'deleteme.txt'");
@@ -672,19 +670,16 @@ namespace LifeTracks_WebRole
                 BlobContainer deleteContainer = blobStorage.GetBlobContainer("deleteme");
                 deleteContainer.CreateContainer();
 
-                BlobContainer c;
-                foreach (BlobContainer c2 in blobStorage.ListBlobContainers())
+                foreach (BlobContainer c in blobStorage.ListBlobContainers())
                 {
-                    c = c2;
                     Console.WriteLine("Container: {0}", c.ContainerUri);
                 }
 
                 Console.WriteLine("Deleting container 'deleteme'");
                 deleteContainer.DeleteContainer();
 
-                foreach (BlobContainer c2 in blobStorage.ListBlobContainers())
+                foreach (BlobContainer c in blobStorage.ListBlobContainers())
                 {
-                    c = c2;
                     Console.WriteLine("Container: {0}", c.ContainerUri);
                 }
             }

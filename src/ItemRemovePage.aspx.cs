@@ -34,13 +34,6 @@ namespace LifeTracks_WebRole
         {
             master = (LifeTracks)Master; // Make a reference to the LifeTracks Master page
 
-            HyperLink post = (HyperLink)Master.FindControl("linkPostContent");
-            Label debug = (Label)Master.FindControl("labelDebug");
-            HyperLink editProfile = (HyperLink)Master.FindControl("linkEditProfile");
-            Label welcomeLabel = (Label)Master.FindControl("LabelWelcome");
-            Label debugLabel = (Label)Master.FindControl("LabelDebug");
-            Calendar calendar = (Calendar)Master.FindControl("MyCalendar");
-
             // Work is done only on the first request, and a postback does nothing.
             if (this.Page.IsPostBack == false)
             {

@@ -32,7 +32,6 @@ namespace LifeTracks_WebRole
             master = (LifeTracks)Master; // Make a reference to the LifeTracks Master page
 
             HyperLink post = (HyperLink)Master.FindControl("linkPostContent");
-            HyperLink editProfile = (HyperLink)Master.FindControl("linkEditProfile");
 
             // Lists are filled only on the first request. On postback the list boxes keep their
             // items through view state.

@@ -312,10 +312,9 @@ namespace LifeTracks_WebRole
                                     {
                                         foreach (Item itemDelete in Profile.Items)
                                         {
-                                            item = itemDelete;
-                                            if (item.Ticks == Ticks)
+                                            if (itemDelete.Ticks == Ticks)
                                             {
-                                                Profile.Items.Remove(item);
+                                                Profile.Items.Remove(itemDelete);
                                                 accountStorage.StoreProfile(Profile);
                                                 break;
                                             }
